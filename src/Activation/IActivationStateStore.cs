@@ -1,0 +1,7 @@
+namespace DALVENIA.TopdataCollectorV2.Activation;
+
+public interface IActivationStateStore
+{
+    Task<ActivationBundle?> CarregarAsync(CancellationToken cancellationToken);
+    Task SalvarAsync(ActivationBundle bundle, CancellationToken cancellationToken);
+}
