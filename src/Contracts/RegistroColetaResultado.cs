@@ -7,8 +7,8 @@ public sealed record RegistroColetaResultado(
     int Nsr,
     StatusColeta Status,
     ResultadoColeta? Resultado,
-    string? LinhaRegistro,
-    string? NumeroSerieRep)
+    string? LinhaRegistro = null,
+    string? NumeroSerieRep = null)
 {
     /// <summary>
     /// True for both a normal record and the last one in memory, so callers handle a line either

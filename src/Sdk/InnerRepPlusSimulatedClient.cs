@@ -54,15 +54,15 @@ public sealed class InnerRepPlusSimulatedClient : IInnerRepPlusClient, IDisposab
                 Resultado: ResultadoColeta.RegistroInexistente);
         }
 
-        // NSR 5 reports Finalizada and lower NSRs report FinalizadaSemRegistro, yet all of them
-        // return a line and RegistroLido.
-        var status = nsr == _totalRegistrosSimulados ? StatusColeta.Finalizada : StatusColeta.FinalizadaSemRegistro;
+        // NSR 5 reports FinalizadaComUltimoRegistro and lower NSRs report FinalizadaComRegistro;
+        // all of them return a line and RegistroLido.
+        var status = nsr == _totalRegistrosSimulados ? StatusColeta.FinalizadaComUltimoRegistro : StatusColeta.FinalizadaComRegistro;
         var linhaFake = FormatarLinhaAfdFake(nsr);
         return new RegistroColetaResultado(
             Nsr: nsr,
             Status: status,
             Resultado: ResultadoColeta.RegistroLido,
-            LinhaAfd: linhaFake,
+            LinhaRegistro: linhaFake,
             NumeroSerieRep: "SIMULADO0000001");
     }
 

@@ -1,0 +1,32 @@
+using DALVENIA.TopdataCollectorV2.Contracts;
+using DALVENIA.TopdataCollectorV2.Options;
+using DALVENIA.TopdataCollectorV2.Sdk;
+using DALVENIA.TopdataCollectorV2.Services;
+using Microsoft.Extensions.Options;
+
+var builder = Host.CreateApplicationBuilder(args);
+
+builder.Services.Configure<CollectorOptions>(builder.Configuration.GetSection(CollectorOptions.SectionName));
+builder.Services.Configure<DalveniaApiOptions>(builder.Configuration.GetSection(DalveniaApiOptions.SectionName));
+builder.Services.Configure<InnerRepOptions>(builder.Configuration.GetSection(InnerRepOptions.SectionName));
+builder.Services.Configure<ActivationOptions>(builder.Configuration.GetSection(ActivationOptions.SectionName));
+
+if (string.Equals(builder.Configuration[$"{InnerRepOptions.SectionName}:ModoCliente"], "Com", StringComparison.OrdinalIgnoreCase))
+{
+    builder.Services.AddSingleton<IInnerRepPlusClient, InnerRepPlusComClient>();
+}
+else
+{
+    builder.Services.AddSingleton<IInnerRepPlusClient, InnerRepPlusSimulatedClient>();
+}
+
+builder.Services.AddSingleton<ICollectorStateStore, JsonFileCollectorStateStore>();
+builder.Services.AddSingleton<IShadowMarkLogger, ShadowMarkFileLogger>();
+builder.Services.AddSingleton(sp => new HttpClient
+{
+    BaseAddress = new Uri(sp.GetRequiredService<IOptions<DalveniaApiOptions>>().Value.BaseUrl)
+});
+builder.Services.AddSingleton<IMarkPublisher, HttpMarkPublisher>();
+builder.Services.AddHostedService<CollectorWorker>();
+
+builder.Build().Run();
