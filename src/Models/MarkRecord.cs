@@ -1,5 +1,3 @@
-using System;
-
 namespace DALVENIA.TopdataCollectorV2.Models;
 
 /// <summary>
