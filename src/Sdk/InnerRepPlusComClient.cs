@@ -11,7 +11,7 @@ namespace DALVENIA.TopdataCollectorV2.Sdk;
 /// called.
 /// </summary>
 [System.Runtime.Versioning.SupportedOSPlatform("windows")]
-public sealed class InnerRepPlusComClient : IInnerRepPlusClient, IDisposable
+public sealed class InnerRepPlusComClient : IInnerRepPlusClient
 {
     private readonly ILogger<InnerRepPlusComClient> _logger;
     private readonly InnerRepOptions _options;

@@ -8,7 +8,7 @@ namespace DALVENIA.TopdataCollectorV2.Sdk;
 /// <summary>
 /// Serves five fake punches in memory, one for each NSR from 1 to 5, for running without hardware.
 /// </summary>
-public sealed class InnerRepPlusSimulatedClient : IInnerRepPlusClient, IDisposable
+public sealed class InnerRepPlusSimulatedClient : IInnerRepPlusClient
 {
     private readonly ILogger<InnerRepPlusSimulatedClient> _logger;
     private readonly int _totalRegistrosSimulados;
