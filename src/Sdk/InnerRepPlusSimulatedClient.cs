@@ -57,12 +57,11 @@ public sealed class InnerRepPlusSimulatedClient : IInnerRepPlusClient
         // NSR 5 reports FinalizadaComUltimoRegistro and lower NSRs report FinalizadaComRegistro;
         // all of them return a line and RegistroLido.
         var status = nsr == _totalRegistrosSimulados ? StatusColeta.FinalizadaComUltimoRegistro : StatusColeta.FinalizadaComRegistro;
-        var linhaFake = FormatarLinhaAfdFake(nsr);
         return new RegistroColetaResultado(
             Nsr: nsr,
             Status: status,
             Resultado: ResultadoColeta.RegistroLido,
-            LinhaRegistro: linhaFake,
+            LinhaRegistro: FormatarLinhaAfdFake(nsr),
             NumeroSerieRep: "SIMULADO0000001");
     }
 
